@@ -14,7 +14,8 @@ public class DownloadService
         DefaultRequestHeaders = { { "User-Agent", "WelsaRio-Installer/2.0" } }
     };
 
-    private const string BaseUrl = "https://updates.example/common/versioncontrol/softwares/";
+    private static string BaseUrl => Environment.GetEnvironmentVariable("UPDATE_BASE_URL")
+        ?? "https://updates.example/common/versioncontrol/softwares/";
     private const string IndexFile = "available.json";
     private const string AppId = "welsario_v2";
 

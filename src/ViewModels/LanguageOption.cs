@@ -1,0 +1,3 @@
+namespace WelsaRio.Installer.ViewModels;
+
+public record LanguageOption(string CultureName, string DisplayName);
