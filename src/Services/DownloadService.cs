@@ -27,10 +27,9 @@ public class DownloadService
         var indexUrl = BaseUrl + IndexFile;
         var indexJson = await _http.GetStringAsync(indexUrl, ct);
 
-        string? appType;
+        string? appType = null;
         using (var indexDoc = JsonDocument.Parse(indexJson))
         {
-            appType = null;
             foreach (var item in indexDoc.RootElement.EnumerateArray())
             {
                 if (item.TryGetProperty("id", out var appId) && appId.GetString() == AppId)
